@@ -5,21 +5,18 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using DORDEBEXWCS_Common.BasicEnum;
 using DORDEBEXWCS_Common.TaskEnum;
 using DORDEBEXWCS_Core;
 using DORDEBEXWCS_Core.BaseRepository;
-using DORDEBEXWCS_Core.DB.Models;
 using DORDEBEXWCS_Core.Extensions;
 using DORDEBEXWCS_Core.Helper;
 using DORDEBEXWCS_Core.Utilities;
-using DORDEBEXWCS_DTO.ElevatorTask;
 using DORDEBEXWCS_ITaskInfoRepository;
 using DORDEBEXWCS_ITaskInfoService;
 using DORDEBEXWCS_Model.Models;
 using DORDEBEXWCS_QuartzJob;
 using DORDEBEXWCS_QuartzJob.Service;
-using static GalviTix.ConveyorLineJob;
+using GalviTix.ConveyorLineJob;
 
 namespace GalviTix
 {
@@ -172,14 +169,14 @@ namespace GalviTix
                         // Releases one waiting empty-pallet task per tick: the earliest created
                         // for this source moves from WaitingForGeneralEmptyOutbound to Executing.
                         // With no waiting task nothing changes.
-                        var list = _taskRepository.QueryData(x => x.SourceAddress == fromAdd&&x.TaskState==TaskStateEnum.WaitingForGeneralEmptyOutbound.ObjToInt());
+                        var list = _taskRepository.QueryData(x => x.SourceAddress == fromAdd&&x.TaskState==TaskStatusEnum.WaitingForGeneralEmptyOutbound.ObjToInt());
                         if (list.Count > 0)
                         {
                             var previousTask = list
                            .Where(x => x.SourceAddress == fromAdd) // 直接定位线性对应的任务
                            .OrderBy(t => t.CreateDate) // 按时间顺序排序
                            .First(); //获取最早的任务;
-                            previousTask.TaskState = TaskStateEnum.Executing.ObjToInt();
+                            previousTask.TaskState = TaskStatusEnum.Executing.ObjToInt();
                             _taskService.UpdateData(previousTask);
                         }
                     }

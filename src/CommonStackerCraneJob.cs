@@ -1,4 +1,3 @@
-using DORDEBEXWCS_DTO.QuartzJob.CommonStackerCrane;
 using Quartz;
 using Quartz.Util;
 using DORDEBEXWCS_Communicator;
@@ -6,17 +5,12 @@ using DORDEBEXWCS_Common.TaskEnum;
 using System.ComponentModel.DataAnnotations;
 using DORDEBEXWCS_QuartzJob;
 using DORDEBEXWCS_QuartzJob.Service;
-using DORDEBEXWCS_QuartzJob.Handler;
 using DORDEBEXWCS_QuartzJob.StackerCrane;
 using DORDEBEXWCS_QuartzJob.StackerCrane.Enum;
-using DORDEBEXWCS_DTO.QuartzJob.CommonConveyorLine;
-using DORDEBEXWCS_DTO.QuartzJob.Mcp;
 using DORDEBEXWCS_Model.Models;
 using DORDEBEXWCS_ITaskInfoService;
 using DORDEBEXWCS_ITaskInfoRepository;
 using GalviTix.StackerCraneJob;
-using static DORDEBEXWCS_Common.LogHelper;
-using DORDEBEXWCS_QuartzJob.Utils;
 using DORDEBEXWCS_QuartzJob.Models;
 using System.Diagnostics.CodeAnalysis;
 

@@ -16,7 +16,7 @@ using DORDEBEXWCS_ITaskInfoRepository;
 using DORDEBEXWCS_Model.Models;
 using DORDEBEXWCS_QuartzJob;
 using DORDEBEXWCS_QuartzJob.DTO;
-using static DORDEBEXWCS_Common.AGVEnum;
+using DORDEBEXWCS_Common.AGVEnum;
 using static DORDEBEXWCS_Common.TaskEnum.TaskEnumHelper;
 
 namespace GalviTix

@@ -5,30 +5,23 @@ using System.Linq;
 using System.Dynamic;
 using System.Threading.Tasks;
 using DORDEBEXWCS_Core;
-using DORDEBEXWCS_Common;
+using AGVEnum = DORDEBEXWCS_Common.AGVEnum;
 using DORDEBEXWCS_QuartzJob;
-using DORDEBEXWCS_QuartzJob.Quartz;
 using DORDEBEXWCS_QuartzJob.DTO;
-using DORDEBEXWCS_QuartzJob.Task;
 using DORDEBEXWCS_ITaskInfoService;
 using DORDEBEXWCS_ITaskInfoRepository;
 using DORDEBEXWCS_ISystemRepository;
 using DORDEBEXWCS_DTO.TaskInfo;
-using DORDEBEXWCS_Model;
 using DORDEBEXWCS_Model.Models;
 using DORDEBEXWCS_Communicator;
 using System.Threading;
 using System.Net.Http;
 using Newtonsoft.Json;
-using DORDEBEXWCS_Common.StockEnum;
 using DORDEBEXWCS_Common.TaskEnum;
 using System.Data;
-using DORDEBEXWCS_Common.UnitEnum;
-using DORDEBEXWCS_Common.LocationEnum;
 using System.Net.Http.Json;
 using System.Text.Json;
 using DORDEBEXWCS_Common.AGVEnum;
-using DORDEBEXWCS_Communicator.Utility;
 
 namespace GalviTix
 {
