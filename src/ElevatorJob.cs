@@ -101,11 +101,9 @@ namespace GalviTix
             // 将AGV信号写入电梯对应地址
             elevator.Communicator.Write(elevatorNames[1], agvSignal);
             
-            // The log names agvNames[1] as the target of the AGV signal, but the write goes to
-            // elevatorNames[1].
             ConsoleHelper.WriteInfoLine(
-                $"正极AGV交互: 写入电梯信号[{elevatorSignal}]到{agvNames[0]}，" +
-                $"写入AGV信号[{agvSignal}]到{agvNames[1]}", 
+                $"正极AGV交互: 写入电梯信号[{Convert.ToHexString(elevatorSignal)}]到{agvNames[0]}，" +
+                $"写入AGV信号[{Convert.ToHexString(agvSignal)}]到{elevatorNames[1]}", 
                 ConsoleColor.White
             );
         }
@@ -185,9 +183,7 @@ namespace GalviTix
                 }
             }
 
-            // byte[] has no custom ToString, so these log lines show type names, not the signal
-            // bytes.
-            var valuesText = string.Join("], [", signalValues);
+            var valuesText = string.Join("], [", signalValues.Select(Convert.ToHexString));
             var addressesText = string.Join("，", targetAddresses);
             
             ConsoleHelper.WriteInfoLine(
@@ -224,8 +220,8 @@ namespace GalviTix
             
             ConsoleHelper.WriteInfoLine(
                 $"负极AGV交互(特殊信号组): " +
-                $"写入电梯信号[{string.Join(",", firstGroupValues)}]到AGV，" +
-                $"读取AGV信号[{string.Join(",", secondGroupValues)}]到电梯", 
+                $"写入电梯信号[{string.Join(",", firstGroupValues.Select(Convert.ToHexString))}]到AGV，" +
+                $"读取AGV信号[{string.Join(",", secondGroupValues.Select(Convert.ToHexString))}]到电梯", 
                 ConsoleColor.White
             );
         }
