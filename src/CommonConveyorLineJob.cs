@@ -146,15 +146,15 @@ namespace GalviTix
         /// <param name="requestsKP"></param>
         private void ProcessKpRequests(CommonConveyorLine conveyorLine, Dictionary<string, string> requestsKP)
         {
-            // The empty-pallet source address is read from the dictionary, but polarity is fixed
-            // to 负极 for both entries, so both read the same follow-up addresses.
+            // The polarity comes from the "ZJXL" or "FJXL" prefix of the source address, as in
+            // ProcessRequests, so each line reads its own follow-up addresses.
             foreach (var request in requestsKP)
             {
                 if (conveyorLine.Communicator.Read<bool>(request.Key))
                 {
                     var fromAdd = request.Value;
 
-                    var taskType = "负极";
+                    var taskType = request.Value.Contains("ZJXL") ? "正极" : "负极";
                     var (requestAddress, functionAddress, taskNumberAddress) = GetRequestAddresses(taskType);
 
                     // 读取信号值

@@ -115,7 +115,7 @@ namespace GalviTix
 
         /// <summary>
         /// Alternates task kinds: after an outbound task an inbound one is preferred, falling back
-        /// to outbound; after any other kind only outbound is queried. An outbound task whose
+        /// to outbound; after any other kind the other way round. An outbound task whose
         /// station is blocked is swapped for another outbound task with a free station, else for an
         /// inbound task.
         /// </summary>
@@ -140,9 +140,13 @@ namespace GalviTix
                 }
                 else
                 {
-                    // After a non-outbound task, no inbound or relocation task is queried here, so
-                    // the result is null whenever no outbound task exists.
+                    // After a non-outbound task an outbound one is preferred, falling back to
+                    // inbound.
                     task = _taskService.QueryStackerCraneOutTask(commonStackerCrane.DeviceCode);
+                    if (task == null)
+                    {
+                        task = _taskService.QueryStackerCraneInTask(commonStackerCrane.DeviceCode);
+                    }
                 }
             }
 
@@ -178,9 +182,9 @@ namespace GalviTix
           }
 
         /// <summary>
-        /// Despite the name, returns the task when the conveyor reports its nearest station as
-        /// occupied and null otherwise. A missing route or device also yields null and records an
-        /// exception message on the task.
+        /// Returns the task when the conveyor reports its nearest station as free and null while it
+        /// is occupied. A missing route or device also yields null and records an exception
+        /// message on the task.
         /// </summary>
         private Dt_Task? OutTaskStationIsOccupied([NotNull] Dt_Task task)
         {
@@ -193,7 +197,7 @@ namespace GalviTix
                 {
                     // The cast throws InvalidCastException when the device found is not a
                     // CommonConveyorLine; Execute catches it and skips the run.
-                    if (((CommonConveyorLine)ided).IsOccupied(dt_Router.ChildPosi))
+                    if (!((CommonConveyorLine)ided).IsOccupied(dt_Router.ChildPosi))
                     {
                         return task;
                     }

@@ -174,7 +174,7 @@ namespace DORDEBEXWCS_TaskInfoService
             if (reply.Status)
             {
                 var data = JObject.FromObject(reply.Data);
-                var roadway = data.Value<string>("Roadway");
+                var roadway = data.GetValue("Roadway", StringComparison.OrdinalIgnoreCase)?.ToString();
                 _taskRepository.AddData(new Dt_Task
                 {
                     TaskNum = GetTaskNum(),
@@ -186,7 +186,7 @@ namespace DORDEBEXWCS_TaskInfoService
                     SourceAddress = station,
                     CurrentAddress = station,
                     NextAddress = _routerService.QueryNextRoutes(station, roadway).FirstOrDefault()?.ChildPosi,
-                    TargetAddress = data.Value<string>("TargetAddress"),
+                    TargetAddress = data.GetValue("TargetAddress", StringComparison.OrdinalIgnoreCase)?.ToString(),
                     Creater = "WMS",
                     CreateDate = DateTime.Now
                 });

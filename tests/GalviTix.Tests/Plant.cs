@@ -1,6 +1,9 @@
+using System.Runtime.CompilerServices;
 using DORDEBEXWCS_Communicator;
+using DORDEBEXWCS_Core;
 using DORDEBEXWCS_QuartzJob;
 using DORDEBEXWCS_QuartzJob.DTO;
+using Microsoft.Extensions.Configuration;
 using Quartz;
 using Quartz.Impl;
 using Quartz.Spi;
@@ -10,6 +13,25 @@ using Stubs;
 
 namespace GalviTix.Tests
 {
+    internal static class Setup
+    {
+        /// <summary>
+        /// Before any test: the web stand-ins in this process, and the program's settings naming
+        /// them.
+        /// </summary>
+        [ModuleInitializer]
+        internal static void Start()
+        {
+            var web = StandIns.StartWebAsync("http://127.0.0.1:0").Result;
+            AppSettings.Configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
+            {
+                ["AGVTaskGeneration"] = web + "/rcs/TaskGeneration",
+                ["WMSAPIAddress"] = web + "/api/WMS/",
+                ["MESAPIAddress"] = web + "/api/WMS/"
+            }).Build();
+        }
+    }
+
     /// <summary>
     /// The PLC memory stand-in in this process, the two AGVs in Storage.Devices, and a job run as
     /// Quartz runs it, with the device as its JobParams.

@@ -1,0 +1,23 @@
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+
+namespace Stubs
+{
+    /// <summary>
+    /// Starts the web stand-ins (RCS, WMS/MES) on one address; port 0 takes a free one.
+    /// </summary>
+    public static class StandIns
+    {
+        public static async Task<string> StartWebAsync(string url)
+        {
+            var builder = WebApplication.CreateSlimBuilder();
+            builder.Logging.ClearProviders();
+            var app = builder.Build();
+            app.Urls.Add(url);
+            new RcsStandIn().Map(app);
+            new WmsStandIn(new Dictionary<string, string> { ["1001"] = "SC01" }, rows: 2, columns: 20, layers: 5).Map(app);
+            await app.StartAsync();
+            return app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
+        }
+    }
+}
