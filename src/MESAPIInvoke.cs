@@ -1,5 +1,6 @@
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using DORDEBEXWCS_Core;
 
 namespace GalviTix
 {
@@ -12,7 +13,7 @@ namespace GalviTix
         private static readonly HttpClient _client = new HttpClient()
         {
                
-            BaseAddress = new Uri("http://203.0.113.12:9003/api/WMS/"),
+            BaseAddress = new Uri(AppSettings.Configuration["MESAPIAddress"]),
 
             DefaultRequestHeaders =
                 {

@@ -117,23 +117,21 @@ namespace GalviTix
                     }
                     // 提取 StationCode 列表
                     var stationCodes = kcstation.Select(s => s.StationCode).ToList();
-                    // Both racks are marked before the task conflict check, so if that check
-                    // throws they stay reserved with no task pointing at them.
-                    kcstation[0].Location_state = (int)LocationStatusEnum.ToBeWarehousedSoon;
-                    _stationinfoRepository.UpdateData(kcstation[0]);
-                    kcstation[1].Location_state = (int)LocationStatusEnum.ToBeWarehousedSoon;
-                    _stationinfoRepository.UpdateData(kcstation[1]);
                     // 查询是否有 SourceAddress 或 TargetAddress 在 stationCodes 中
                     var checkTask = _taskRepository.QueryData(x => stationCodes.Contains(x.SourceAddress) || stationCodes.Contains(x.TargetAddress)).ToList();
 
                     // 检查是否包含任意一个 stationCode
                     bool containsAny = checkTask.Any();
                     // Any existing task naming either rack as source or target cancels the
-                    // assignment.
+                    // assignment before either rack is reserved.
                     if (containsAny)
                     {
                         throw new Exception("缓存架已有任务");
                     }
+                    kcstation[0].Location_state = (int)LocationStatusEnum.ToBeWarehousedSoon;
+                    _stationinfoRepository.UpdateData(kcstation[0]);
+                    kcstation[1].Location_state = (int)LocationStatusEnum.ToBeWarehousedSoon;
+                    _stationinfoRepository.UpdateData(kcstation[1]);
                     // Both rack codes joined by "||", e.g. racks R1 and R2 give "R1||R2".
                     task1.TargetAddress = string.Join("||", kcstation.Select(s => s.StationCode));
                     task1.NextAddress = string.Join("||", kcstation.Select(s => s.StationCode));
