@@ -41,12 +41,13 @@ namespace GalviTix
 
         public Task Execute(IJobExecutionContext context)
         {
-            // The AGV job parameter is read here but not passed on; only the dispatch and
-            // buffer-rack pass below runs.
+            // The AGV job parameter is handed to the feedback pass after the dispatch and
+            // buffer-rack pass.
             var agv = (AGV)context.JobDetail.JobDataMap.Get("JobParams");
             // Runs synchronously on the Quartz thread, including its short sleep, before the
             // completed task is returned.
             SendTaskAGV.SendAGVTask1(_taskRepository, _stationinfoRepository);
+            UpdateTaskAGV.UpdateTask(agv, _taskRepository, _taskCZRepository, _detailsRepository);
             
             return Task.CompletedTask;
         }

@@ -230,11 +230,11 @@ namespace GalviTix
                                     List<BakingClass> lists = new List<BakingClass> { new BakingClass { BarCode = "1", MaterialType = "1" } };
 
                                     MESback mESback = MESAPIInvoke.BakingFeedingBinding(agvTask.TargetAddress, lists);
-                                    // A positive MES code returns before the delete and before any
-                                    // acknowledgement, so the task stays in place and the feedback
-                                    // is offered again on a later pass. The exception object is
-                                    // created but never thrown.
-                                    if (mESback.Code > 0)
+                                    // A MES code other than 1000 returns before the delete and
+                                    // before any acknowledgement, so the task stays in place and
+                                    // the feedback is offered again on a later pass. The exception
+                                    // object is created but never thrown.
+                                    if (mESback.Code != 1000)
                                     {
                                         Exception exception = new Exception(mESback.Message);
                                         return;
@@ -246,7 +246,7 @@ namespace GalviTix
 
                                     MESback mESback = MESAPIInvoke.BakingFeedingBinding(agvTask.TargetAddress, lists);
 
-                                    if (mESback.Code > 0)
+                                    if (mESback.Code != 1000)
                                     {
                                         Exception exception = new Exception(mESback.Message);
                                         return;
@@ -413,7 +413,7 @@ namespace GalviTix
                                         // barcodes, e.g. "B1,B2" gives two materials with an empty
                                         // MaterialType.
                                         MESback mESback = MESAPIInvoke.BakingFeedingBinding(agvTask.TargetAddress, lists);
-                                        if (mESback.Code > 0)
+                                        if (mESback.Code != 1000)
                                         {
                                             Exception exception = new Exception(mESback.Message);
                                             return;
@@ -434,7 +434,7 @@ namespace GalviTix
 
                                         MESback mESback = MESAPIInvoke.BakingFeedingBinding(agvTask.TargetAddress, lists);
 
-                                        if (mESback.Code > 0)
+                                        if (mESback.Code != 1000)
                                         {
                                             Exception exception = new Exception(mESback.Message);
                                             return;
