@@ -38,6 +38,7 @@ namespace GalviTix
         public static IHost CreateHost(IConfiguration configuration)
         {
             var builder = Host.CreateApplicationBuilder();
+            builder.Configuration.AddConfiguration(configuration);
             ConfigureServices(builder.Services, configuration);
             builder.Services.AddQuartz(q =>
             {

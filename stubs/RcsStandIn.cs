@@ -13,7 +13,7 @@ namespace Stubs
             app.MapPost("/rcs/TaskGeneration", (TaskGeneration task) =>
             {
                 var answer = Accept(task);
-                Console.WriteLine($"RCS  TaskGeneration {System.Text.Json.JsonSerializer.Serialize(task)} -> {System.Text.Json.JsonSerializer.Serialize(answer)}");
+                Console.WriteLine($"RCS  TaskGeneration {StandIns.Json(task)} -> {StandIns.Json(answer)}");
                 return answer;
             });
         }

@@ -1,3 +1,6 @@
+using System.Text.Encodings.Web;
+using System.Text.Json;
+using System.Text.Unicode;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 
@@ -8,6 +11,13 @@ namespace Stubs
     /// </summary>
     public static class StandIns
     {
+        private static readonly JsonSerializerOptions _print = new JsonSerializerOptions { Encoder = JavaScriptEncoder.Create(UnicodeRanges.All) };
+
+        /// <summary>
+        /// A request or an answer as readable JSON for the stand-ins' lines.
+        /// </summary>
+        public static string Json(object value) => JsonSerializer.Serialize(value, _print);
+
         public static async Task<string> StartWebAsync(string url)
         {
             var builder = WebApplication.CreateSlimBuilder();

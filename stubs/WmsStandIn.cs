@@ -30,7 +30,7 @@ namespace Stubs
 
         private static object Print(string name, object request, object answer)
         {
-            Console.WriteLine($"{name} {System.Text.Json.JsonSerializer.Serialize(request)} -> {System.Text.Json.JsonSerializer.Serialize(answer)}");
+            Console.WriteLine($"{name} {StandIns.Json(request)} -> {StandIns.Json(answer)}");
             return answer;
         }
 

@@ -50,7 +50,9 @@ namespace GalviTix.Tests
             return server;
         }
 
-        public static BaseCommunicator Plc(string deviceCode) => new PlcCommunicator(deviceCode, "127.0.0.1", _plc.Port);
+        public static int PlcPort => _plc.Port;
+
+        public static BaseCommunicator Plc(string deviceCode) => new PlcCommunicator(deviceCode, "127.0.0.1", PlcPort);
 
         public static List<DeviceProDTO> Points(params (string Name, string Address, string Type)[] points)
         {
