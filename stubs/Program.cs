@@ -7,5 +7,5 @@ var database = args.Length > 0 ? args[0] : "wcs.db";
 new PlcMemoryServer(6000).Start();
 new TdsServer(1433, database).Start();
 var web = await StandIns.StartWebAsync("http://127.0.0.1:9003");
-Console.WriteLine($"Stand-ins: PLC memory on 127.0.0.1:6000; RCS and WMS/MES on {web}; SQL Server on 127.0.0.1:1433 with {Path.GetFullPath(database)}");
-await Task.Delay(Timeout.Infinite);
+Console.WriteLine($"Stand-ins: PLC memory on 127.0.0.1:6000; RCS and WMS/MES on {web.Urls.First()}; SQL Server on 127.0.0.1:1433 with {Path.GetFullPath(database)}");
+await web.WaitForShutdownAsync();

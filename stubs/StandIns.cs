@@ -1,13 +1,12 @@
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Unicode;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
 
 namespace Stubs
 {
     /// <summary>
-    /// Starts the web stand-ins (RCS, WMS/MES) on one address; port 0 takes a free one.
+    /// Starts the web stand-ins (RCS, WMS/MES) on one address; port 0 takes a free one, which
+    /// the app's Urls then name.
     /// </summary>
     public static class StandIns
     {
@@ -18,7 +17,7 @@ namespace Stubs
         /// </summary>
         public static string Json(object value) => JsonSerializer.Serialize(value, _print);
 
-        public static async Task<string> StartWebAsync(string url)
+        public static async Task<WebApplication> StartWebAsync(string url)
         {
             var builder = WebApplication.CreateSlimBuilder();
             builder.Logging.ClearProviders();
@@ -27,7 +26,7 @@ namespace Stubs
             new RcsStandIn().Map(app);
             new WmsStandIn(new Dictionary<string, string> { ["1001"] = "SC01" }, rows: 2, columns: 20, layers: 5).Map(app);
             await app.StartAsync();
-            return app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
+            return app;
         }
     }
 }

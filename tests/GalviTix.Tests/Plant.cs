@@ -22,7 +22,7 @@ namespace GalviTix.Tests
         [ModuleInitializer]
         internal static void Start()
         {
-            var web = StandIns.StartWebAsync("http://127.0.0.1:0").Result;
+            var web = StandIns.StartWebAsync("http://127.0.0.1:0").Result.Urls.First();
             AppSettings.Configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
             {
                 ["AGVTaskGeneration"] = web + "/rcs/TaskGeneration",
