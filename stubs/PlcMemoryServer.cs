@@ -2,7 +2,7 @@
 // one line per call:
 //   R <DeviceCode> <address> <length>  ->  the bytes as hex, zeros where nothing was written
 //   W <DeviceCode> <address> <hex>     ->  OK
-// Anyone can play the device: printf 'W 正极AGV DB1002.1600 01\n' | nc -q1 127.0.0.1 6000
+// Anyone can play the device: printf 'W TSJ01 DB1002.1600 01\n' | nc -q1 127.0.0.1 6000
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;

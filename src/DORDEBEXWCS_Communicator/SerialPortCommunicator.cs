@@ -12,7 +12,7 @@ namespace DORDEBEXWCS_Communicator
 
         public SerialPortCommunicator(string portName, int baudRate = 9600)
         {
-            _port = new SerialPort(portName, baudRate);
+            _port = new SerialPort(portName, baudRate) { WriteTimeout = 1000 };
             _port.DataReceived += (_, _) =>
             {
                 var chunk = new byte[_port.BytesToRead];
