@@ -227,7 +227,13 @@ namespace GalviTix
                     // Each detail row adds one to the matching order's positive or negative finish
                     // count, chosen by the order's own TaskType text, so a new task at an address
                     // with several detail rows raises several counts.
+                    // A detail row whose order was already deleted on reaching its count is
+                    // skipped.
                     var czTask = _taskCZRepository.QueryFirst(x => x.TaskTaskID == item.TaskTaskID);
+                    if (czTask == null)
+                    {
+                        continue;
+                    }
                     if (czTask.TaskType.Contains("正极"))
                     {
                         czTask.TaskZJFinishNumber += 1;

@@ -122,10 +122,10 @@ namespace GalviTix
             var agv15 = agv.Communicator.Read<byte>($"DB1002.{doubleValues[20]}");
             var agv16 = agv.Communicator.Read<byte>($"DB1002.{doubleValues[21]}");
             var agv25 = agv.Communicator.Read<bool>($"DB1002.{doubleValues[23]}");
-            // D1940 and D1941 were already written in the block above. The values from this block
-            // are written last, so they are the ones left in those registers.
-            roast.Communicator.Write<short>("D1940", agvProcessCode2);
-            roast.Communicator.Write<short>("D1941", agv12);
+            // This block's process code and step go to D1942 and D1943, two above the first
+            // block's D1940 and D1941, as its D1957 and D1958 sit two above D1955 and D1956.
+            roast.Communicator.Write<short>("D1942", agvProcessCode2);
+            roast.Communicator.Write<short>("D1943", agv12);
             roast.Communicator.Write<short>("D1957", agv13);
             roast.Communicator.Write<short>("D1952", agv14);
             roast.Communicator.Write<short>("D1953", agv15);
@@ -145,8 +145,8 @@ namespace GalviTix
         {
             // 基础列表
             List<double> baseValues = isPositivePole
-                ? new List<double> { 1693.6, 1693.7, 293.6, 293.6, 1694, 1695, 1696, 1697, 1698, 1794, 1795, 1796, 1797, 294, 295, 296, 394, 395, 396, 397, 398, 399, 1792.2, 392.2 }
-                : new List<double> { 4893.6, 4893.7, 5093.6, 5093.6, 4894, 4895, 4896, 4897, 4898, 4994, 4995, 4996, 4997, 5094, 5095, 5096, 5194, 5195, 5196, 5197, 5198, 5199, 4992.2, 5192.2 };
+                ? new List<double> { 1693.6, 1693.7, 293.6, 293.7, 1694, 1695, 1696, 1697, 1698, 1794, 1795, 1796, 1797, 294, 295, 296, 394, 395, 396, 397, 398, 399, 1792.2, 392.2 }
+                : new List<double> { 4893.6, 4893.7, 5093.6, 5093.7, 4894, 4895, 4896, 4897, 4898, 4994, 4995, 4996, 4997, 5094, 5095, 5096, 5194, 5195, 5196, 5197, 5198, 5199, 4992.2, 5192.2 };
 
             // 根据序号选择基础列表
             if (number < 3)

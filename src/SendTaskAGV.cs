@@ -35,6 +35,7 @@ namespace GalviTix
         /// </summary>
         private static bool isTrue1 = false;
         private static string name1 = "";
+        private static readonly HashSet<int> recordedTaskNums = new HashSet<int>();
 
         /// <summary>
         /// Two steps per call: dispatch the oldest state-200 task to the service, then give the
@@ -144,8 +145,8 @@ namespace GalviTix
             }
             catch (Exception ex)
             {
-                // Every error in either step is swallowed; the caller gets no signal that a step
-                // failed.
+                // An error in either step ends the call and is printed to the console.
+                Console.WriteLine($"发生错误: " + ex.Message);
                 return ;
             }
             return ;
@@ -161,10 +162,10 @@ namespace GalviTix
             #region 管理车
             string connectionString = "Data Source=.;Initial Catalog=DORDEBEXWCS_ObleTixNew;User ID=sa;Password=YOUR_PASSWORD;Integrated Security=False;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False";
             
-            // Runs for every state-200 task on every call, so the same task is inserted again each
-            // time.
+            // Each state-200 task is inserted once; the task numbers already inserted are kept
+            // across calls and skipped.
             var glce = _taskRepository.QueryData(x => x.TaskState == (int)200);//管理车
-            foreach (var item in glce)
+            foreach (var item in glce.Where(x => !recordedTaskNums.Contains(x.TaskNum)))
             {
                 // SQL 插入语句
                 string insertQuery = "INSERT INTO Dt_Stationinfo (StationCode, Location_state,Area,Enable,LastUpdateTime,Remark) VALUES (@StationCode, @Location_state,@Area,@Enable,@LastUpdateTime,@Remark)";
@@ -193,6 +194,7 @@ namespace GalviTix
 
                             // 执行插入操作
                             int rowsAffected = insertCommand.ExecuteNonQuery();
+                            recordedTaskNums.Add(item.TaskNum);
                             Console.WriteLine($"成功插入 {rowsAffected} 行数据");
                         }
                     }
@@ -319,7 +321,7 @@ namespace GalviTix
                             {
                                 agv.Communicator.Write(addressread2, (ushort)0);
                                 Task.Delay(2000).Wait();
-                                if (agv.Communicator.Read<int>(addressread1) == 0)
+                                if (agv.Communicator.Read<short>(addressread1) == 0)
                                 {
                                     // The 11 reply advances the task with the outbound status
                                     // sequence instead of the inbound one.
@@ -349,7 +351,7 @@ namespace GalviTix
             }
             catch (Exception ex)
             {
-
+                Console.WriteLine($"发生错误: " + ex.Message);
             }
             finally
             {

@@ -42,8 +42,8 @@ namespace GalviTix
                     foreach (DeviceProDTO item in device.DeviceProDTOs)
                     {
                         #region 
-                        // An item in any other state starts in Set. This happens only if a Set
-                        // command is configured in the protocol details.
+                        // An item in any other state starts in Set, whose command is sent below.
+                        // This happens only if a Set command is configured in the protocol details.
                         if (item.DeviceProParamName != CommandType.Get.ToString())
                         {
                             if (item.DeviceProParamName != CommandType.Set.ToString())
@@ -51,9 +51,6 @@ namespace GalviTix
                                 var commandType = device.DeviceProtocolDetailDTOs.FirstOrDefault(x => x.DeviceProParamName == nameof(CommandType) && x.ProtocolDetailType == nameof(CommandType.Set));
                                 if (commandType != null)
                                 {
-                                    // Each command is the item's child code followed by the
-                                    // configured protocol value, sent with a carriage return.
-                                    device.Communicator.Write(item.DeviceChildCode + commandType.ProtocalDetailValue, "\r");
                                     item.DeviceProParamName = CommandType.Set.ToString();
                                 }
 
@@ -63,6 +60,8 @@ namespace GalviTix
                         #endregion
 
                         #region 
+                        // Each command is the item's child code followed by the configured
+                        // protocol value, sent with a carriage return.
                         if (CommandType.Get.ToString() == item.DeviceProParamName)
                         {
                             var commandType = device.DeviceProtocolDetailDTOs.FirstOrDefault(x => x.DeviceProParamName == nameof(CommandType) && x.ProtocolDetailType == nameof(CommandType.Get));
@@ -122,7 +121,9 @@ namespace GalviTix
                                         }
                                     }
                                 }
-                                else if (item.DeviceProParamName == CommandType.Get.ToString())
+                                // A Get reply holding child code plus the GetError value also
+                                // moves the item back to Set.
+                                if (item.DeviceProParamName == CommandType.Get.ToString())
                                 {
                                     var commandResult = device.DeviceProtocolDetailDTOs.FirstOrDefault(x => x.DeviceProParamName == nameof(CommandResult) && x.ProtocolDetailType == nameof(CommandResult.GetError));
 

@@ -51,8 +51,8 @@ namespace GalviTix
 
 
                     // FirstOrDefault is dereferenced directly here, so a device missing any of
-                    // these five parameter names throws a NullReferenceException, which the empty
-                    // catch swallows, and the pass does nothing.
+                    // these five parameter names throws a NullReferenceException, which the catch
+                    // prints, and the pass does nothing.
                     string AgvTasksignal1 = plcClient.DeviceProDTOs.Where(r => r.DeviceProParamName == AGVEnum.TaskDBName.AGVTaskSignalWCSFeedback.ToString()).FirstOrDefault()!.DeviceProAddress;
                     string AgvTaskInteractive1 = plcClient.DeviceProDTOs.Where(r => r.DeviceProParamName == AGVEnum.TaskDBName.AGVTaskInteractiveWCSFeedback.ToString()).FirstOrDefault()!.DeviceProAddress;
                     string TaskFbInteractive2 = plcClient.DeviceProDTOs.Where(r => r.DeviceProParamName == AGVEnum.TaskDBName.TaskInteractiveFeedbackHandShake.ToString()).FirstOrDefault()!.DeviceProAddress;
@@ -104,12 +104,11 @@ namespace GalviTix
                         if (1 == taskStatus)
                         {
                             #region 取货点完成
-                            // For a null task, 1 is written and the code carries on, so the
-                            // agvTask.TaskState access below throws and is swallowed by the catch.
-                            // The same pattern applies in subtype 3.
+                            // An unknown task is acknowledged and dropped, as in subtypes 2 to 4.
                             if (null == agvTask)
                             {
                                 plcClient.Communicator.Write(AgvTaskInteractive1, 1);
+                                return;
                             }
                             else if (agvTask.TaskState == TaskInStatusEnum.AGVStockLocationCompleted.GetHashCode())
                             {
@@ -181,6 +180,7 @@ namespace GalviTix
                             if (agvTask is null)
                             {
                                 plcClient.Communicator.Write(AgvTaskInteractive1, 1);
+                                return;
                             }
                             else if (agvTask.TaskState == TaskInStatusEnum.AGVDeviceTaskEnd.GetHashCode())
                             {
@@ -230,14 +230,12 @@ namespace GalviTix
                                     List<BakingClass> lists = new List<BakingClass> { new BakingClass { BarCode = "1", MaterialType = "1" } };
 
                                     MESback mESback = MESAPIInvoke.BakingFeedingBinding(agvTask.TargetAddress, lists);
-                                    // A MES code other than 1000 returns before the delete and
+                                    // A MES code other than 1000 throws before the delete and
                                     // before any acknowledgement, so the task stays in place and
-                                    // the feedback is offered again on a later pass. The exception
-                                    // object is created but never thrown.
+                                    // the feedback is offered again on a later pass.
                                     if (mESback.Code != 1000)
                                     {
-                                        Exception exception = new Exception(mESback.Message);
-                                        return;
+                                        throw new Exception(mESback.Message);
                                     }
                                 }
                                 else
@@ -248,8 +246,7 @@ namespace GalviTix
 
                                     if (mESback.Code != 1000)
                                     {
-                                        Exception exception = new Exception(mESback.Message);
-                                        return;
+                                        throw new Exception(mESback.Message);
                                     }
                                 }
                             }
@@ -293,9 +290,10 @@ namespace GalviTix
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
                     // 异常处理
+                    Console.WriteLine("WCS接收AGV任务反馈异常 " + ex.Message);
                 }
                 finally
                 {
@@ -415,8 +413,7 @@ namespace GalviTix
                                         MESback mESback = MESAPIInvoke.BakingFeedingBinding(agvTask.TargetAddress, lists);
                                         if (mESback.Code != 1000)
                                         {
-                                            Exception exception = new Exception(mESback.Message);
-                                            return;
+                                            throw new Exception(mESback.Message);
                                         }
                                     }
                                     else
@@ -436,8 +433,7 @@ namespace GalviTix
 
                                         if (mESback.Code != 1000)
                                         {
-                                            Exception exception = new Exception(mESback.Message);
-                                            return;
+                                            throw new Exception(mESback.Message);
                                         }
 
                                         // The detail rows are removed only after MES accepts them,
@@ -447,7 +443,7 @@ namespace GalviTix
 
                                     }
                                 }
-                                // A MES failure returns before this point, so the task survives,
+                                // A MES failure throws before this point, so the task survives,
                                 // no acknowledgement is written, and the controller can resend the
                                 // feedback.
                                 taskRepository.DeleteData(agvTask);
@@ -515,7 +511,7 @@ namespace GalviTix
             for (int indexTo = 0; indexTo < 5; indexTo++)
             {
                 Task.Delay(300).Wait(); // 等待0.3秒
-                if (plcClient.Communicator.Read<int>(taskFbInteractive2) == 1)
+                if (plcClient.Communicator.Read<ushort>(taskFbInteractive2) == 1)
                     break;
                 else
                     plcClient.Communicator.Write(taskFbInteractive2, (ushort)TaskFbInteractiveEnum.Completed);

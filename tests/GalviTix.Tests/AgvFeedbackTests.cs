@@ -92,7 +92,7 @@ namespace GalviTix.Tests
         }
 
         [Fact]
-        public void SendAGVTask_RecordsTheTaskThroughSqlServerAndHandsItToTheAgv()
+        public void SendAGVTask_RecordsTheTaskOnceThroughSqlServerAndHandsItToTheAgv()
         {
             var taskNum = AddTask(200);
             var sqlServer = new TdsServer(1433, _services.DatabasePath);
@@ -111,6 +111,7 @@ namespace GalviTix.Tests
                     _agv.Write<short>("DB1001.0", 0);
                 });
 
+                SendTaskAGV.SendAGVTask(null, Tasks);
                 SendTaskAGV.SendAGVTask(Plant.PositiveAgv, Tasks);
                 agvPlayer.Wait();
             }
@@ -121,7 +122,7 @@ namespace GalviTix.Tests
 
             Assert.Equal(230, Tasks.QueryFirst(x => x.TaskNum == taskNum).TaskState);
             Assert.Equal($"KH-{taskNum}", _agv.Read<string>("DB1000.0"));
-            var row = _services.Get<IDt_StationinfoRepository>().QueryFirst(x => x.StationCode == taskNum.ToString());
+            var row = Assert.Single(_services.Get<IDt_StationinfoRepository>().QueryData(x => x.StationCode == taskNum.ToString()));
             Assert.Equal(("正极AGV", "正极AGV", taskNum), (row.Area, row.Remark, row.Location_state));
         }
     }

@@ -49,6 +49,7 @@ namespace GalviTix.Tests
             var orders = services.Get<ITaskCZRepository>();
             orders.AddData(new DtCZTask { TaskTaskID = "CZ1", TaskType = "正极", TaskStatus = "LightningInventoryPallet", TaskEndAddress = "ZJHXWLX001", TaskOrderNo = "PO1", TaskProductCode = "P1", TaskNumber = 2 });
             services.Get<ITaskCZDetailsRepository>().AddData(new DtCZTaskDetails { TaskTaskID = "CZ1", TaskEndAddress = "ZJHXWLX001" });
+            services.Get<ITaskCZDetailsRepository>().AddData(new DtCZTaskDetails { TaskTaskID = "CZ0", TaskEndAddress = "ZJHXWLX001" });
             Line.Communicator.Write("DB1002.1493.0", true);
             try
             {
