@@ -305,9 +305,9 @@ namespace GalviTix
                 {
                     // The reply echoes the incoming interactive signal so the PLC can pair it with
                     // its own request.
-                    var taskDisaptch = _mapper.Map<ConveyorLineTaskCommand>(task);
-                    taskDisaptch.InteractiveSignal = command.InteractiveSignal;
-                    conveyorLine.SendCommand(taskDisaptch, childDeviceCode);
+                    var taskDispatch = _mapper.Map<ConveyorLineTaskCommand>(task);
+                    taskDispatch.InteractiveSignal = command.InteractiveSignal;
+                    conveyorLine.SendCommand(taskDispatch, childDeviceCode);
 
                     // The task advances only after the command is sent.
                     _taskService.UpdateTaskStatusToNext(task);
@@ -328,9 +328,9 @@ namespace GalviTix
                 var task = _taskService.UpdatePosition(dtTask.TaskNum, dtTask.CurrentAddress);
                 if (task != null)
                 {
-                    var taskDisaptch = _mapper.Map<ConveyorLineTaskCommand>(task);
-                    taskDisaptch.InteractiveSignal = command.InteractiveSignal;
-                    conveyorLine.SendCommand(taskDisaptch, childDeviceCode);
+                    var taskDispatch = _mapper.Map<ConveyorLineTaskCommand>(task);
+                    taskDispatch.InteractiveSignal = command.InteractiveSignal;
+                    conveyorLine.SendCommand(taskDispatch, childDeviceCode);
                 }
             }
         }
@@ -349,8 +349,8 @@ namespace GalviTix
                 // executing task matches the reported number.
                 conveyorLine.SetValue(ConveyorLineDBName.WriteInteractiveSignal, 0, childDeviceCode);
 
-                var potoEntity = _taskService.UpdateTaskStatusToNext(dtTask);
-                Console.WriteLine(UtilConvert.Serialize(potoEntity));
+                var updatedTask = _taskService.UpdateTaskStatusToNext(dtTask);
+                Console.WriteLine(UtilConvert.Serialize(updatedTask));
             }
         }
 
@@ -365,9 +365,9 @@ namespace GalviTix
             var task = _taskService.QueryConveyorLineTask(conveyorLine.DeviceCode, childDeviceCode);
             if (task != null)
             {
-                var taskDisaptch = _mapper.Map<ConveyorLineTaskCommand>(task);
-                taskDisaptch.InteractiveSignal = command.InteractiveSignal;
-                conveyorLine.SendCommand(taskDisaptch, childDeviceCode);
+                var taskDispatch = _mapper.Map<ConveyorLineTaskCommand>(task);
+                taskDispatch.InteractiveSignal = command.InteractiveSignal;
+                conveyorLine.SendCommand(taskDispatch, childDeviceCode);
 
                 _taskService.UpdateTaskStatusToNext(task);
             }
@@ -386,9 +386,9 @@ namespace GalviTix
                 var task = _taskService.UpdatePosition(dtTask.TaskNum, dtTask.CurrentAddress);
                 if (task != null)
                 {
-                    var taskDisaptch = _mapper.Map<ConveyorLineTaskCommand>(task);
-                    taskDisaptch.InteractiveSignal = command.InteractiveSignal;
-                    conveyorLine.SendCommand(taskDisaptch, childDeviceCode);
+                    var taskDispatch = _mapper.Map<ConveyorLineTaskCommand>(task);
+                    taskDispatch.InteractiveSignal = command.InteractiveSignal;
+                    conveyorLine.SendCommand(taskDispatch, childDeviceCode);
                 }
             }
         }
@@ -405,8 +405,8 @@ namespace GalviTix
             {
                 conveyorLine.SetValue(ConveyorLineDBName.WriteInteractiveSignal, 0, childDeviceCode);
 
-                var potoEntity = _taskService.UpdateTaskStatusToNext(dtTask);
-                Console.WriteLine(UtilConvert.Serialize(potoEntity));
+                var updatedTask = _taskService.UpdateTaskStatusToNext(dtTask);
+                Console.WriteLine(UtilConvert.Serialize(updatedTask));
             }
         }
 

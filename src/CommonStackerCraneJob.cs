@@ -192,12 +192,12 @@ namespace GalviTix
             if (dt_Router != null)
             {
                 //出库检测最近的站台
-                var ided = Storage.Devices.FirstOrDefault(x => x.DeviceCode == dt_Router.ChildPosiDeviceCode);
-                if (ided != null)
+                var device = Storage.Devices.FirstOrDefault(x => x.DeviceCode == dt_Router.ChildPosiDeviceCode);
+                if (device != null)
                 {
                     // The cast throws InvalidCastException when the device found is not a
                     // CommonConveyorLine; Execute catches it and skips the run.
-                    if (!((CommonConveyorLine)ided).IsOccupied(dt_Router.ChildPosi))
+                    if (!((CommonConveyorLine)device).IsOccupied(dt_Router.ChildPosi))
                     {
                         return task;
                     }

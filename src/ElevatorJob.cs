@@ -35,7 +35,7 @@ namespace GalviTix
                 AGV elevatorInitAgv = null;
                 
                 // 获取提升机设备并转换为 CommonRoast 类型
-                if (context.JobDetail.JobDataMap.Get("JobParams") is not CommonRoast roast)
+                if (context.JobDetail.JobDataMap.Get("JobParams") is not CommonRoast elevator)
                 {
                     throw new Exception($"未找到提升机设备参数。");
                 }
@@ -60,7 +60,7 @@ namespace GalviTix
                     }
                     var dbElevatorNames = GetDBElevatorNamesValues(agvName);
                     var dbAGVNames = GetDBAGVNamesValues(agvName);
-                    DeviceInteraction(roast, elevatorInitAgv, dbElevatorNames, dbAGVNames);
+                    DeviceInteraction(elevator, elevatorInitAgv, dbElevatorNames, dbAGVNames);
                 }
             }
             catch (Exception ex)

@@ -33,8 +33,8 @@ namespace GalviTix
         /// Remembers across runs which vehicle is still being cleared after a handshake; both
         /// fields are shared by every caller.
         /// </summary>
-        private static bool isTrue1 = false;
-        private static string name1 = "";
+        private static bool isClearing = false;
+        private static string clearingVehicleName = "";
         private static readonly HashSet<int> recordedTaskNums = new HashSet<int>();
 
         /// <summary>
@@ -236,7 +236,7 @@ namespace GalviTix
                
                 // While the same AGV is still marked from an earlier handshake, new tasks wait
                 // until signals 1, 2 and 3 all read 0.
-                if (isTrue1 && name1 == agv.DeviceName)
+                if (isClearing && clearingVehicleName == agv.DeviceName)
                 {
                     if (AGVstate2 != 0 || AGVstate3 != 0 || AGVstate1 != 0)
                     {
@@ -251,7 +251,7 @@ namespace GalviTix
                         }
                         return;
                     }
-                    else { isTrue1 = false; name1 = ""; }
+                    else { isClearing = false; clearingVehicleName = ""; }
                 }
                 // When the AGV raises its confirm request, signal 1 is cleared, retried up to five
                 // times 300 ms apart until it reads back 0.
@@ -297,8 +297,8 @@ namespace GalviTix
                             // answers 1 for normal accept or 11 for the other path.
                             agv.Communicator.Write(addressread2, (ushort)1);
                             Task.Delay(1000).Wait();
-                            var aaaa = agv.Communicator.Read<short>(addressread1);
-                            if (aaaa == 1)
+                            var acceptReply = agv.Communicator.Read<short>(addressread1);
+                            if (acceptReply == 1)
                             {
                                 agv.Communicator.Write(addressread2, (ushort)0);
                                 Task.Delay(2000).Wait();
@@ -317,7 +317,7 @@ namespace GalviTix
                                 }
                                     
                             }
-                            else if (aaaa == 11)
+                            else if (acceptReply == 11)
                             {
                                 agv.Communicator.Write(addressread2, (ushort)0);
                                 Task.Delay(2000).Wait();
@@ -356,11 +356,11 @@ namespace GalviTix
             finally
             {
                 // Resets the counter on every exit, including the early returns inside the try.
-                Interlocked.Exchange(ref _readSendAGVTaskSignalso, 0);
+                Interlocked.Exchange(ref _readSendAGVTaskSignals, 0);
             }
         }
 
-        private static int _readSendAGVTaskSignalso = 0;
+        private static int _readSendAGVTaskSignals = 0;
         /// <summary>
         /// Builds the task block and writes it to DB1000.0 in one call; returns an empty string on
         /// success or an error text.

@@ -31,7 +31,7 @@ namespace GalviTix
     public class UpdateTaskAGV
     {
         //防止任务重复执行的标识类
-        static int _readUpdateAGVTaskSignalso = 0;
+        static int _readUpdateAGVTaskSignals = 0;
 
         /// <summary>
         /// AGV任务反馈接收
@@ -39,7 +39,7 @@ namespace GalviTix
         public void UpdateTask2(AGV plcClient, DORDEBEXWCS_ITaskInfoRepository.ITaskRepository _taskRepository)
         {
             //Interlocked.Exchange()方法是把指定变量的值设置为新值，并返回以前的值。如果这个指定变量为0，则把该变量的值设置为1，也就是使对象可用，并返回0，then这次执行的代码就继续下面执行;如果该变量不为0，则直接返回1.结果 在原始值为0时把_synchronizationObject 的值设置为1，并返回0，原始值不为0，返回1.
-            if (Interlocked.Exchange(ref _readUpdateAGVTaskSignalso, 1) == 0)
+            if (Interlocked.Exchange(ref _readUpdateAGVTaskSignals, 1) == 0)
             {
                 // Only one pass runs at a time: the static flag is shared by UpdateTask2 and
                 // UpdateTask, so a call that finds it set returns at once without doing anything,
@@ -229,24 +229,24 @@ namespace GalviTix
                                     // type to MES.
                                     List<BakingClass> lists = new List<BakingClass> { new BakingClass { BarCode = "1", MaterialType = "1" } };
 
-                                    MESback mESback = MESAPIInvoke.BakingFeedingBinding(agvTask.TargetAddress, lists);
+                                    MESback mesBack = MESAPIInvoke.BakingFeedingBinding(agvTask.TargetAddress, lists);
                                     // A MES code other than 1000 throws before the delete and
                                     // before any acknowledgement, so the task stays in place and
                                     // the feedback is offered again on a later pass.
-                                    if (mESback.Code != 1000)
+                                    if (mesBack.Code != 1000)
                                     {
-                                        throw new Exception(mESback.Message);
+                                        throw new Exception(mesBack.Message);
                                     }
                                 }
                                 else
                                 {
                                     List<BakingClass> lists = new List<BakingClass> { new BakingClass { BarCode = "1", MaterialType = "1" } };
 
-                                    MESback mESback = MESAPIInvoke.BakingFeedingBinding(agvTask.TargetAddress, lists);
+                                    MESback mesBack = MESAPIInvoke.BakingFeedingBinding(agvTask.TargetAddress, lists);
 
-                                    if (mESback.Code != 1000)
+                                    if (mesBack.Code != 1000)
                                     {
-                                        throw new Exception(mESback.Message);
+                                        throw new Exception(mesBack.Message);
                                     }
                                 }
                             }
@@ -298,7 +298,7 @@ namespace GalviTix
                 finally
                 {
                     //运行的代码 把_synchronizationObject的值设置为0，执行下一个
-                    Interlocked.Exchange(ref _readUpdateAGVTaskSignalso, 0);
+                    Interlocked.Exchange(ref _readUpdateAGVTaskSignals, 0);
                 }
             }
         }
@@ -310,7 +310,7 @@ namespace GalviTix
         public static void UpdateTask(AGV plcClient, DORDEBEXWCS_ITaskInfoRepository.ITaskRepository taskRepository, ITaskCZRepository _taskCZRepository, ITaskCZDetailsRepository _detailsRepository)
         {
             //Interlocked.Exchange()方法是把指定变量的值设置为新值，并返回以前的值。如果这个指定变量为0，则把该变量的值设置为1，也就是使对象可用，并返回0，then这次执行的代码就继续下面执行;如果该变量不为0，则直接返回1.结果 在原始值为0时把_synchronizationObject 的值设置为1，并返回0，原始值不为0，返回1.
-            if (Interlocked.Exchange(ref _readUpdateAGVTaskSignalso, 1) == 0)
+            if (Interlocked.Exchange(ref _readUpdateAGVTaskSignals, 1) == 0)
             {
                 // This method shares the same static guard as UpdateTask2, so the two never run at
                 // the same time.
@@ -410,10 +410,10 @@ namespace GalviTix
                                         // ExceptionMessage is expected to hold comma-separated
                                         // barcodes, e.g. "B1,B2" gives two materials with an empty
                                         // MaterialType.
-                                        MESback mESback = MESAPIInvoke.BakingFeedingBinding(agvTask.TargetAddress, lists);
-                                        if (mESback.Code != 1000)
+                                        MESback mesBack = MESAPIInvoke.BakingFeedingBinding(agvTask.TargetAddress, lists);
+                                        if (mesBack.Code != 1000)
                                         {
-                                            throw new Exception(mESback.Message);
+                                            throw new Exception(mesBack.Message);
                                         }
                                     }
                                     else
@@ -429,11 +429,11 @@ namespace GalviTix
                                         }
                                         List<BakingClass> lists = details.Select(x => new BakingClass { MaterialType = x.MaterialType, BarCode = x.MaterialBarCode }).ToList();
 
-                                        MESback mESback = MESAPIInvoke.BakingFeedingBinding(agvTask.TargetAddress, lists);
+                                        MESback mesBack = MESAPIInvoke.BakingFeedingBinding(agvTask.TargetAddress, lists);
 
-                                        if (mESback.Code != 1000)
+                                        if (mesBack.Code != 1000)
                                         {
-                                            throw new Exception(mESback.Message);
+                                            throw new Exception(mesBack.Message);
                                         }
 
                                         // The detail rows are removed only after MES accepts them,
@@ -482,7 +482,7 @@ namespace GalviTix
                 finally
                 {
                     // 使用Interlocked.Exchange确保线程安全
-                    Interlocked.Exchange(ref _readUpdateAGVTaskSignalso, 0);
+                    Interlocked.Exchange(ref _readUpdateAGVTaskSignals, 0);
                 }
             }
         }
