@@ -95,7 +95,7 @@ namespace GalviTix
         /// Runs when the crane reports a finished task. WorkType 5 marks the completion as already
         /// handled, so a repeated event for the same task is not recorded twice.
         /// </summary>
-        private void CommonStackerCrane_StackerCraneTaskCompletedEventHandler(object? sender, DORDEBEXWCS_QuartzJob.StackerCrane.StackerCraneTaskCompletedEventArgs e)
+        private void CommonStackerCrane_StackerCraneTaskCompletedEventHandler(object? sender, StackerCraneTaskCompletedEventArgs e)
         {
             if (sender is CommonStackerCrane commonStackerCrane)
             {
@@ -245,7 +245,7 @@ namespace GalviTix
                 }
 
                 //入库
-                var position = task.NextAddress.Split("-"); ;
+                var position = task.NextAddress.Split("-");
                 // Only exactly three parts are accepted. A part that is not numeric or is outside
                 // the short range makes Convert.ToInt16 throw, which Execute catches.
                 if (position.Length == 3)
@@ -276,7 +276,7 @@ namespace GalviTix
                 }
 
                 //出库
-                var position = task.CurrentAddress.Split("-"); ;
+                var position = task.CurrentAddress.Split("-");
                 if (position.Length == 3)
                 {
                     tra.StartRow = Convert.ToInt16(position[0]);
@@ -292,7 +292,7 @@ namespace GalviTix
             else if(task.TaskType.GetTaskTypeGroup() == TaskTypeGroup.Move)
             {
                 //移库
-                var position = task.NextAddress.Split("-"); ;
+                var position = task.NextAddress.Split("-");
                 if (position.Length == 3)
                 {
                     tra.EndRow = Convert.ToInt16(position[0]);
@@ -304,7 +304,7 @@ namespace GalviTix
                     _taskService.UpdateTaskExceptionMessage(task.TaskNum, $"移库任务终点错误，起点：【{task.NextAddress}】");
                     return null;
                 }
-                var position1 = task.CurrentAddress.Split("-"); ;
+                var position1 = task.CurrentAddress.Split("-");
                 if (position1.Length == 3)
                 {
                     tra.StartRow = Convert.ToInt16(position1[0]);

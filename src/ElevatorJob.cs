@@ -63,7 +63,7 @@ namespace GalviTix
                     DeviceInteraction(elevator, elevatorInitAgv, dbElevatorNames, dbAGVNames);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -199,7 +199,7 @@ namespace GalviTix
         private static void HandleSpecialSignals(CommonRoast elevator, AGV agv, List<string> elevatorNames, List<string> agvNames, int startIdx)
         {
             // ===== 18组: 从电梯无销返回去AGV处的有销信号传输 =====
-            var firstGroupValues = System.Linq.Enumerable.Range(18, 4)
+            var firstGroupValues = Enumerable.Range(18, 4)
                 .Select(i => elevator.Communicator.Read(elevatorNames[i], 100))
                 .ToList();
             
@@ -209,7 +209,7 @@ namespace GalviTix
             }
 
             // ===== 22组: 负极从AGV到电梯的单个和双个信号返回 =====
-            var secondGroupValues = System.Linq.Enumerable.Range(22, 2)
+            var secondGroupValues = Enumerable.Range(22, 2)
                 .Select(i => agv.Communicator.Read(agvNames[i], 100))
                 .ToList();
             

@@ -47,7 +47,7 @@ namespace GalviTix
             try
             {
                 // Only the oldest pending task is sent per call; the rest wait for later runs.
-                var task = _taskRepository.QueryData(x => x.TaskState == (int)200)
+                var task = _taskRepository.QueryData(x => x.TaskState == (int)TaskStatusEnum.Generate)
                           .OrderBy(r => r.CreateDate).FirstOrDefault();//按任务创建时间排序
 
                 if (task != null)
@@ -67,16 +67,15 @@ namespace GalviTix
                     taskGenerationDto.param9 = "";
                     // The body is the DTO as JSON; param3 to param9 are always sent as empty
                     // strings.
-                    var res = DORDEBEXWCS_Core.Helper.HttpHelper.Post(url, taskGenerationDto.ToJson());
+                    var res = HttpHelper.Post(url, taskGenerationDto.ToJson());
 
-                    result = Newtonsoft.Json.JsonConvert.DeserializeObject<WebResponseContent>(res);
+                    result = JsonConvert.DeserializeObject<WebResponseContent>(res);
                     // The task only advances on code 200; otherwise it stays at 200 and is sent
                     // again next run.
                     if (result.code == 200)
                     {
                         DORDEBEXWCS_Core.Tool.WriteLog.Info("任务下发成功").Write($"任务号{task.TaskNum}", "任务下发成功");
-                        var taskstatus = TaskEnumHelper.GetNextNotCompletedStatus<TaskInStatusEnum>((int)task.TaskState);
-                        task.TaskState = taskstatus;
+                        task.TaskState = TaskEnumHelper.GetNextNotCompletedStatus<TaskInStatusEnum>(task.TaskState);
                         task.Dispatchertime = DateTime.Now;
                         _taskRepository.UpdateData(task);
 
@@ -90,7 +89,7 @@ namespace GalviTix
                 }
                 // Short pause between the dispatch step and the rack reservation step.
                 Thread.Sleep(100);
-                var task1 = _taskRepository.QueryData(x => x.TaskState == (int)220)
+                var task1 = _taskRepository.QueryData(x => x.TaskState == (int)TaskStatusEnum.Executing)
                           .OrderBy(r => r.CreateDate).FirstOrDefault();//按任务创建时间排序
                 if (task1 != null)
                 {
@@ -137,7 +136,7 @@ namespace GalviTix
                     task1.TargetAddress = string.Join("||", kcstation.Select(s => s.StationCode));
                     task1.NextAddress = string.Join("||", kcstation.Select(s => s.StationCode));
                     // Back to 200 so the next run dispatches it with the new target and tray type.
-                    task1.TaskState = 200;
+                    task1.TaskState = (int)TaskStatusEnum.Generate;
                     task1.TaskType = traytype;
                     _taskRepository.UpdateData(task1);
                 }
@@ -147,9 +146,7 @@ namespace GalviTix
             {
                 // An error in either step ends the call and is printed to the console.
                 Console.WriteLine($"发生错误: " + ex.Message);
-                return ;
             }
-            return ;
         }
 
         /// <summary>
@@ -164,7 +161,7 @@ namespace GalviTix
             
             // Each state-200 task is inserted once; the task numbers already inserted are kept
             // across calls and skipped.
-            var glce = _taskRepository.QueryData(x => x.TaskState == (int)200);//管理车
+            var glce = _taskRepository.QueryData(x => x.TaskState == (int)TaskStatusEnum.Generate);//管理车
             foreach (var item in glce.Where(x => !recordedTaskNums.Contains(x.TaskNum)))
             {
                 // SQL 插入语句
@@ -275,7 +272,7 @@ namespace GalviTix
                 {
                     // Oldest first, then highest grade, among this vehicle's type-100 tasks in
                     // state 200.
-                    var task = _taskRepository.QueryData(r => r.TaskState == (int)200
+                    var task = _taskRepository.QueryData(r => r.TaskState == (int)TaskStatusEnum.Generate
                         && r.Roadway == agv.DeviceName
                         && r.TaskType == 100
                         )
@@ -306,8 +303,7 @@ namespace GalviTix
                                 // within the 2 second wait.
                                 if (agv.Communicator.Read<short>(addressread1) == 0)
                                 {
-                                    var taskstatus = TaskEnumHelper.GetNextNotCompletedStatus<TaskInStatusEnum>((int)task.TaskState);
-                                    task.TaskState = taskstatus;
+                                    task.TaskState = TaskEnumHelper.GetNextNotCompletedStatus<TaskInStatusEnum>(task.TaskState);
                                     task.Dispatchertime = DateTime.Now;
                                     _taskRepository.UpdateData(task);
                                 }
@@ -325,8 +321,7 @@ namespace GalviTix
                                 {
                                     // The 11 reply advances the task with the outbound status
                                     // sequence instead of the inbound one.
-                                    var taskstatus = TaskEnumHelper.GetNextNotCompletedStatus<TaskOutStatusEnum>((int)task.TaskState);
-                                    task.TaskState = taskstatus;
+                                    task.TaskState = TaskEnumHelper.GetNextNotCompletedStatus<TaskOutStatusEnum>(task.TaskState);
                                     task.Dispatchertime = DateTime.Now;
                                     _taskRepository.UpdateData(task);
                                 }
@@ -347,7 +342,6 @@ namespace GalviTix
                         }
                     }
                 }
-                return;
             }
             catch (Exception ex)
             {

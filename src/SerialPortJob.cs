@@ -34,7 +34,7 @@ namespace GalviTix
         {
             try
             {
-                var device = (SerialPortDevice)(context.JobDetail.JobDataMap.Get("JobParams"));
+                var device = (SerialPortDevice)context.JobDetail.JobDataMap.Get("JobParams");
                 if (device != null)
                 {
                     // DeviceProParamName holds each item's state, either "Get" or "Set". The state

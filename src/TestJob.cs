@@ -18,7 +18,7 @@ namespace GalviTix
             try
             {   CommonStackerCrane JobParams = (CommonStackerCrane)context.JobDetail.JobDataMap.Get("JobParams");
                 
-                StackerCraneJob.StackerCraneTaskCommand stackerCraneTaskCommand = new StackerCraneJob.StackerCraneTaskCommand();
+                StackerCraneTaskCommand stackerCraneTaskCommand = new StackerCraneTaskCommand();
                 JobParams.SendCommand(stackerCraneTaskCommand);
                 var v = JobParams.GetValue<StackerCraneDBName,int>(StackerCraneDBName.CurrentTaskNum);
                 JobParams.SetValue<StackerCraneDBName, int>(StackerCraneDBName.CurrentTaskNum, 121);

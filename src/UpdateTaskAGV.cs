@@ -36,7 +36,7 @@ namespace GalviTix
         /// <summary>
         /// AGV任务反馈接收
         /// </summary>
-        public void UpdateTask2(AGV plcClient, DORDEBEXWCS_ITaskInfoRepository.ITaskRepository _taskRepository)
+        public void UpdateTask2(AGV plcClient, ITaskRepository _taskRepository)
         {
             //Interlocked.Exchange()方法是把指定变量的值设置为新值，并返回以前的值。如果这个指定变量为0，则把该变量的值设置为1，也就是使对象可用，并返回0，then这次执行的代码就继续下面执行;如果该变量不为0，则直接返回1.结果 在原始值为0时把_synchronizationObject 的值设置为1，并返回0，原始值不为0，返回1.
             if (Interlocked.Exchange(ref _readUpdateAGVTaskSignals, 1) == 0)
@@ -96,12 +96,12 @@ namespace GalviTix
                         // Subtype 0 means no feedback. Returning here leaves the interactive word
                         // at 0, so the controller is not acknowledged.
                         int taskStatus = plcClient.Communicator.Read<int>(TaskFbSubType2);
-                        if (taskStatus == 0)
+                        if (taskStatus == (int)TaskAcquireIdStatusEnum.None)
                             return;
 
                         //根据TaskNum查询任务
                         var agvTask = _taskRepository.QueryFirst(r => r.TaskNum.ToString() == taskId);
-                        if (1 == taskStatus)
+                        if ((int)TaskAcquireIdStatusEnum.TaskFeedbackAcquireReady == taskStatus)
                         {
                             #region 取货点完成
                             // An unknown task is acknowledged and dropped, as in subtypes 2 to 4.
@@ -117,12 +117,11 @@ namespace GalviTix
                             }
 
                             // 判断任务类型并设置状态
-                            int nextStatus = DORDEBEXWCS_Common.TaskEnum.TaskEnumHelper.GetNextNotCompletedStatus<DORDEBEXWCS_Common.TaskEnum.TaskInStatusEnum>(agvTask.TaskState);
 
                             // The task always moves to the next not-completed status after its
                             // current one, whatever the subtype says; the target state is not
                             // checked.
-                            agvTask.TaskState = nextStatus;
+                            agvTask.TaskState = TaskEnumHelper.GetNextNotCompletedStatus<TaskInStatusEnum>(agvTask.TaskState);
                             _taskRepository.UpdateData(agvTask);
                             // 1 acknowledges the step to the controller, then the loop rewrites it
                             // up to five times, 300 ms apart, until a read-back shows 1.
@@ -139,7 +138,7 @@ namespace GalviTix
 
                         }
                         #region 放货点完成
-                        else if (2 == taskStatus)
+                        else if ((int)TaskAcquireIdStatusEnum.TaskFeedbackDownReady == taskStatus)
                         {
                             // An unknown task is acknowledged and dropped so that the controller
                             // does not stall on it.
@@ -158,9 +157,8 @@ namespace GalviTix
                             }
 
                             // 判断任务类型并设置状态
-                            int nextStatus = DORDEBEXWCS_Common.TaskEnum.TaskEnumHelper.GetNextNotCompletedStatus<DORDEBEXWCS_Common.TaskEnum.TaskInStatusEnum>(agvTask.TaskState);
 
-                            agvTask.TaskState = nextStatus;
+                            agvTask.TaskState = TaskEnumHelper.GetNextNotCompletedStatus<TaskInStatusEnum>(agvTask.TaskState);
                             _taskRepository.UpdateData(agvTask);
                             plcClient.Communicator.Write(AgvTaskInteractive1, 1);
 
@@ -175,7 +173,7 @@ namespace GalviTix
                         }
                         #endregion
                         #region 终点完成
-                        else if (3 == taskStatus)
+                        else if ((int)TaskAcquireIdStatusEnum.DestinationCompleted == taskStatus)
                         {
                             if (agvTask is null)
                             {
@@ -188,9 +186,8 @@ namespace GalviTix
                             }
 
                             // 判断任务类型并设置状态
-                            int nextStatus = DORDEBEXWCS_Common.TaskEnum.TaskEnumHelper.GetNextNotCompletedStatus<DORDEBEXWCS_Common.TaskEnum.TaskInStatusEnum>(agvTask.TaskState);
 
-                            agvTask.TaskState = nextStatus;
+                            agvTask.TaskState = TaskEnumHelper.GetNextNotCompletedStatus<TaskInStatusEnum>(agvTask.TaskState);
                             _taskRepository.UpdateData(agvTask);
                             plcClient.Communicator.Write(AgvTaskInteractive1, 1);
 
@@ -206,7 +203,7 @@ namespace GalviTix
                         }
                         #endregion
                         #region 删除
-                        else if (4 == taskStatus)
+                        else if ((int)TaskAcquireIdStatusEnum.TaskFeedbackDeleted == taskStatus)
                         {
                             // Subtype 4 removes the task. If its state is not AGVDeviceTaskEnd, 1
                             // is still written, but the MES report and the delete go ahead anyway.
@@ -267,7 +264,7 @@ namespace GalviTix
                         #endregion
 
                         #region 异常直接完成
-                        else if (5 == taskStatus)
+                        else if ((int)TaskAcquireIdStatusEnum.TaskFeedbackForceComplete == taskStatus)
                         {
                             //wms要求直接完成的任务
                             plcClient.Communicator.Write(AgvTaskInteractive1, 1);
@@ -283,7 +280,7 @@ namespace GalviTix
                         for (int index = 0; index < 5; index++)
                         {
                             Thread.Sleep(300);
-                            if (Convert.ToInt32(plcClient.Communicator.Read<int>(AgvTaskInteractive1)) == 0)
+                            if (plcClient.Communicator.Read<int>(AgvTaskInteractive1) == 0)
                                 break;
                             else
                                 plcClient.Communicator.Write(AgvTaskInteractive1, 0);
@@ -307,7 +304,7 @@ namespace GalviTix
         /// <summary>
         /// AGV任务反馈接收
         /// </summary>
-        public static void UpdateTask(AGV plcClient, DORDEBEXWCS_ITaskInfoRepository.ITaskRepository taskRepository, ITaskCZRepository _taskCZRepository, ITaskCZDetailsRepository _detailsRepository)
+        public static void UpdateTask(AGV plcClient, ITaskRepository taskRepository, ITaskCZRepository _taskCZRepository, ITaskCZDetailsRepository _detailsRepository)
         {
             //Interlocked.Exchange()方法是把指定变量的值设置为新值，并返回以前的值。如果这个指定变量为0，则把该变量的值设置为1，也就是使对象可用，并返回0，then这次执行的代码就继续下面执行;如果该变量不为0，则直接返回1.结果 在原始值为0时把_synchronizationObject 的值设置为1，并返回0，原始值不为0，返回1.
             if (Interlocked.Exchange(ref _readUpdateAGVTaskSignals, 1) == 0)
@@ -354,7 +351,7 @@ namespace GalviTix
                     if (taskFbSignal == (ushort)AGVEnum.AGVTaskSignalEnum.TaskCompleted && taskFbInteractive == (ushort)AGVTaskInteractiveEnum.Preparation)
                     {
                         // 获取任务ID和状态
-                        string taskId = plcClient.Communicator.Read<string>(taskFbAcquireIdKey).ToString();
+                        string taskId = plcClient.Communicator.Read<string>(taskFbAcquireIdKey);
                         int taskStatus = plcClient.Communicator.Read<ushort>(taskFbSubTypeKey);
 
                         // 如果任务状态为None则表示不需要处理
@@ -490,10 +487,10 @@ namespace GalviTix
         /// <summary>
         /// 更新任务状态的通用方法
         /// </summary>
-        private static void UpdateTaskStatus(AGV plcClient, Dt_Task agvTask, TaskInStatusEnum targetStatus, DORDEBEXWCS_ITaskInfoRepository.ITaskRepository taskRepository, string taskFbInteractive2)
+        private static void UpdateTaskStatus(AGV plcClient, Dt_Task agvTask, TaskInStatusEnum targetStatus, ITaskRepository taskRepository, string taskFbInteractive2)
         {
             // 更新任务状态为下一个状态
-            agvTask.TaskState = DORDEBEXWCS_Common.TaskEnum.TaskEnumHelper.GetNextNotCompletedStatus<DORDEBEXWCS_Common.TaskEnum.TaskInStatusEnum>(agvTask.TaskState);
+            agvTask.TaskState = TaskEnumHelper.GetNextNotCompletedStatus<TaskInStatusEnum>(agvTask.TaskState);
             // The update is saved before the acknowledgement is written, so a failed save leaves
             // the controller without an acknowledgement.
             taskRepository.UpdateData(agvTask);
